@@ -2,7 +2,6 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
-using AionDpsMeter.Core.Ipc;
 using AionDpsMeter.Services.Services.Settings;
 
 using Microsoft.Extensions.Logging;

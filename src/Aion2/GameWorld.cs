@@ -41,7 +41,7 @@ public sealed record GameWorld(
             // uses Height so that game Y, which grows upward, becomes image rows that grow
             // downward.
             var k = UnitsPerSector / Size;
-            return new MapProjection(k, 0, -X0 * k, Height + Y0 * k);
+            return new MapProjection(k, 0, -X0 * k, Height + Y0 * k, false);
         }
     }
 

@@ -91,6 +91,29 @@ public sealed class PetCollection
         return true;
     }
 
+    /// <summary>Takes the game's levels and souls as the registered values, with the active pet
+    /// and the time. Picks that the new registered counts now cover stop counting as picked.</summary>
+    public void Replace(int activePetId, Dictionary<int, int> levels, Dictionary<int, int> souls, DateTime atUtc)
+    {
+        lock (gate)
+        {
+            foreach (var (petId, picked) in saved.Picked.ToList())
+            {
+                var covered = PetState.Invested(levels.GetValueOrDefault(petId), souls.GetValueOrDefault(petId))
+                    - PetState.Invested(saved.Levels.GetValueOrDefault(petId), saved.Souls.GetValueOrDefault(petId));
+                if (covered <= 0) continue;
+                if (picked > covered) saved.Picked[petId] = picked - covered;
+                else saved.Picked.Remove(petId);
+            }
+            saved.Levels = new(levels);
+            saved.Souls = new(souls);
+            saved.ActivePetId = activePetId;
+            saved.UpdatedAtUtc = atUtc;
+            Save();
+        }
+        Changed?.Invoke();
+    }
+
     PetState State(int petId) => new(petId,
         saved.Levels.GetValueOrDefault(petId),
         saved.Souls.GetValueOrDefault(petId),

@@ -118,6 +118,9 @@ public sealed partial class SpawnSharer : IDisposable
         }
     }
 
+    /// <summary>Sharing is on, with a token and a valid URL.</summary>
+    public bool IsOn => Endpoints() is not null;
+
     private (Uri Submit, Uri Base, string Token)? Endpoints()
     {
         var o = options();

@@ -66,7 +66,7 @@ public static class WorldPackets
     // A stop places the position differently from a walk or a run (see the opcodes above), and a
     // parse at the wrong offset is caught as an out-of-range float. The optional unit field keys on
     // its flag bit.
-    public static (int entity, WorldPoint pos)? Movement(ushort opcode, ReadOnlySpan<byte> b)
+    public static (int Actor, WorldPoint Point)? Movement(ushort opcode, ReadOnlySpan<byte> b)
     {
         if (opcode is not (MoveStop or MoveWalk or MoveRun))
             return null;
@@ -94,7 +94,7 @@ public static class WorldPackets
     }
 
     // A cast ending: target(var), 03, XYZ, heading, 00 00 or 07 02, flag 01, u64, a trailing var.
-    public static (int entity, WorldPoint pos, float heading)? ActionPose(ReadOnlySpan<byte> b)
+    public static (int Actor, WorldPoint Point, float Direction)? ActionPose(ReadOnlySpan<byte> b)
     {
         int p = 0;
         // 29 covers the 03 marker, XYZ (12), heading (4), the three marker bytes, the eight-byte
@@ -129,7 +129,7 @@ public static class WorldPackets
 
     // An entity's buff arriving or being updated, and the position it carries. An add names the
     // caster slot, which must be 1; the marker before XYZ is 02 on an update and 00 on an add.
-    public static (int entity, WorldPoint pos)? SelfBuff(ReadOnlySpan<byte> b, bool update)
+    public static (int Actor, WorldPoint Point)? SelfBuff(ReadOnlySpan<byte> b, bool update)
     {
         int p = 0;
         if (!Var(b, ref p, out var entity) || entity <= 0)

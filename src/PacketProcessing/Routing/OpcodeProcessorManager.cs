@@ -15,6 +15,6 @@ public struct Packet
     /// </summary>
     public byte[] Data;
 
-    // Receive time, in Stopwatch ticks.
+    // Receive time, in Unix milliseconds.
     public long ReceivedAt;
 }

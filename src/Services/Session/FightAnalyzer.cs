@@ -195,10 +195,9 @@ public static class FightAnalyzer
             AverageHit = dealt.Count > 0 ? dealt.Average(h => h.Damage) : 0,
             MaxHit = hits.Max(h => h.Damage),
 
-            UseTimes = uses
+            UseTimes = uses,
+            BuffsAtUse = BuffsAt(uses, buffs, take: 3)
         };
-
-        row.BuffsAtUse = BuffsAt(uses, buffs, take: 3);
 
         return row;
     }

@@ -85,7 +85,7 @@ public sealed class UpdateCheckerService : IDisposable
         try
         {
             var json = await http.GetStringAsync(ManifestUri, timeout.Token).ConfigureAwait(false);
-            Available = UpdateManifest.Parse(json);
+            Available = UpdateManifest.Parse(json, ManifestUri);
             Error = null;
             Changed?.Invoke();
             return Available;
@@ -123,6 +123,8 @@ public sealed class UpdateCheckerService : IDisposable
         await DownloadAsync(update, zip).ConfigureAwait(false);
 
         SetStage(UpdateStage.Checking);
+        if (!UpdateManifest.FileMatches(zip, update.Sha256, update.Size))
+            throw new InvalidDataException("El archivo descargado no coincide con la versión publicada. Prueba de nuevo más tarde.");
         var staging = Path.Combine(work, "staging");
         // Si llega a medias o una pieza está dañada no hay ningún cambio.
         ZipFile.ExtractToDirectory(zip, staging);

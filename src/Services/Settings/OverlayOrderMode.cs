@@ -1,0 +1,7 @@
+namespace AionDpsMeter.Services.Services.Settings;
+
+/// <summary>How the overlay orders its items (OverlaySettings.Order).</summary>
+public enum OverlayOrderMode
+{
+    Default,
+}
