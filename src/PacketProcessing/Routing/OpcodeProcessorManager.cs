@@ -3,6 +3,16 @@ using Microsoft.Extensions.Logging;
 
 namespace AionDpsMeter.Services.PacketProcessing.Routing;
 
+// SKELETON: registration and dispatch come with the packet pipeline issue.
+/// <summary>
+/// Creates every class that carries [PacketOpcode] through the given services and hands each
+/// packet to the processor registered for its opcode.
+/// </summary>
+public sealed class OpcodeProcessorManager(IServiceProvider services, ILogger<OpcodeProcessorManager> logger)
+{
+    public void Process(Packet packet) { }
+}
+
 public interface IOpcodeProcessor
 {
     void Process(Packet packet);

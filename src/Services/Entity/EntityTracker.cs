@@ -1,7 +1,9 @@
+using Microsoft.Extensions.Logging;
+
 namespace AionDpsMeter.Services.Services.Entity;
 
 // SKELETON: members compile; behaviour comes with the EntityTracker issue.
-public sealed class EntityTracker
+public sealed class EntityTracker(ILogger<EntityTracker> logger)
 {
     public sealed class PlayerEntity
     {

@@ -1,11 +1,14 @@
 using AionDpsMeter.Core.Models;
 using AionDpsMeter.Services.Models;
+using AionDpsMeter.Services.Aion2;
+using AionDpsMeter.Services.Services.Entity;
 using AionDpsMeter.Services.Services.Timed;
+using Microsoft.Extensions.Logging;
 
 namespace AionDpsMeter.Services.Services.Session;
 
 // SKELETON: members compile; behaviour comes with the CombatSessionManager issue.
-public sealed class CombatSessionManager
+public sealed class CombatSessionManager(EntityTracker entities, FieldBossMonitor bosses, ILogger<CombatSessionManager> logger)
 {
     public sealed class OwnBossFight
     {
