@@ -12,6 +12,7 @@ using AionDpsMeter.Core.GameData.Services;
 using AionDpsMeter.Core.Models;
 using AionDpsMeter.Services.Models;
 using AionDpsMeter.Services.Services.Session;
+using AionDpsMeter.Services.Services.Settings;
 
 namespace AionDpsMeter.Services.Aion2;
 
@@ -48,6 +49,10 @@ public sealed class BuildSharer : IDisposable
         "los cambios que hagas en el juego se recogen al momento.";
 
     public const string NoSkillsText = "El juego aún no ha enviado tus habilidades. " + RefreshHint;
+
+    public BuildSharer(CombatSessionManager sessions, IAppSettingsService settings, Func<string> characterName)
+        : this(sessions, () => (settings.FieldBossApiUrl, settings.FieldBossApiToken), new HttpClientHandler(),
+            () => DateTime.UtcNow, characterName, UserDataPaths.GetPath("build-skills.json")) { }
 
     internal BuildSharer(CombatSessionManager sessions, Func<(string Url, string Token)> options,
         HttpMessageHandler handler, Func<DateTime> utcNow, Func<string> characterName = null,
