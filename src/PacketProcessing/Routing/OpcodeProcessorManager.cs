@@ -1,16 +1,54 @@
 using System.Collections.Concurrent;
+using System.Reflection;
+using AionDpsMeter.Services.Extensions;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
 namespace AionDpsMeter.Services.PacketProcessing.Routing;
 
-// SKELETON: registration and dispatch come with the packet pipeline issue.
 /// <summary>
 /// Creates every class that carries [PacketOpcode] through the given services and hands each
 /// packet to the processor registered for its opcode.
 /// </summary>
-public sealed class OpcodeProcessorManager(IServiceProvider services, ILogger<OpcodeProcessorManager> logger)
+public sealed class OpcodeProcessorManager
 {
-    public void Process(Packet packet) { }
+    private readonly ILogger<OpcodeProcessorManager> logger;
+    private readonly Dictionary<ushort, IOpcodeProcessor> processors = [];
+
+    public OpcodeProcessorManager(IServiceProvider services, ILogger<OpcodeProcessorManager> logger)
+    {
+        this.logger = logger;
+        foreach (var type in typeof(OpcodeProcessorManager).Assembly.GetTypes().Where(type => !type.IsAbstract))
+        {
+            var opcodes = type.GetCustomAttributes<PacketOpcodeAttribute>().ToList();
+            if (opcodes.Count == 0) continue;
+            // One instance per class, shared by all the opcodes it claims.
+            var processor = (IOpcodeProcessor)ActivatorUtilities.CreateInstance(services, type);
+            foreach (var attribute in opcodes) processors[attribute.Opcode] = processor;
+        }
+    }
+
+    /// <summary>
+    /// Dispatches by the little-endian u16 after the leading varint. An opcode without a processor
+    /// is skipped; a processor that throws is logged and the packet dropped.
+    /// </summary>
+    public void Process(Packet packet)
+    {
+        var data = packet.Data;
+        var used = data.ReadVarInt(0).BytesUsed;
+        if (used < 1 || used + 2 > data.Length) return;
+        var opcode = (ushort)(data[used] | (data[used + 1] << 8));
+        if (!processors.TryGetValue(opcode, out var processor)) return;
+        try
+        {
+            processor.Process(packet);
+        }
+        catch (Exception ex)
+        {
+            logger.LogError(ex, "Processor {Processor} failed on opcode 0x{Opcode:X4} ({Bytes} bytes)",
+                processor.GetType().Name, opcode, data.Length);
+        }
+    }
 }
 
 public interface IOpcodeProcessor
