@@ -52,7 +52,7 @@ public sealed class PcapCaptureDevice : IPacketCaptureDevice
             }
             catch (PcapException ex)
             {
-                logger.LogWarning("Adapter {Name} could not be opened: {Reason}", device.Name, ex.Message);
+                logger.LogDebug("Adapter {Name} could not be opened: {Reason}", device.Name, ex.Message);
             }
             finally
             {

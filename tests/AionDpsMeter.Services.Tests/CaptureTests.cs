@@ -1,4 +1,5 @@
 using System.Net;
+using AionDpsMeter.Services.Aion2;
 using AionDpsMeter.Services.PacketCapture;
 using Microsoft.Extensions.Logging.Abstractions;
 using PacketDotNet;
@@ -75,5 +76,16 @@ public class CaptureTests
         Send(Zone);
 
         Assert.Equal([Zone, Zone], frames);
+    }
+
+    [Fact]
+    public void The_legion_info_frame_reaches_the_tracker()
+    {
+        var pipeline = new TestPipeline();
+        var tracker = pipeline.Get<LegionTracker>();
+        tracker.SetRoster(1001, []);
+        pipeline.Feed(TestPipeline.Frame(0x0902, [4, .. "Alba"u8, 4, .. "Jefa"u8]));
+
+        Assert.Equal(("Alba", "Jefa"), (tracker.Current.Name, tracker.Current.Leader));
     }
 }
