@@ -7,6 +7,9 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 
+// The trackers behind the processors are shared statics in places (Aion2Tickets): one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace AionDpsMeter.Services.Tests;
 
 /// <summary>
@@ -32,6 +35,8 @@ internal sealed class TestPipeline
             .AddSingleton<PacketPipeline>();
         configure?.Invoke(services);
         Services = services.BuildServiceProvider();
+        // Player info frames note the character in the tickets store: keep it off the user's file.
+        AionDPS.Aion2.Aion2Tickets.UseFile(null);
     }
 
     public ServiceProvider Services { get; }

@@ -3,6 +3,7 @@ using System.Text;
 using AionDPS.Aion2;
 using AionDpsMeter.Services.PacketProcessing.Processors;
 using AionDpsMeter.Services.PacketProcessing.Routing;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
 namespace AionDpsMeter.Services.Tests;
@@ -80,12 +81,13 @@ public class TicketsTests
     [Fact]
     public void Account_frames_give_the_current_characters_tickets_and_keep_them_in_the_file()
     {
+        var log = new Warnings();
+        var pipeline = new TestPipeline(s => s.AddSingleton<ILogger<Aion2AccountPacketProcessor>>(log));
         var file = Path.GetTempFileName();
         Aion2Tickets.UseFile(file);
-        Aion2Tickets.NoteCharacter("Alice", 2001, DateTime.UtcNow);
-        var log = new Warnings();
-        var processor = new Aion2AccountPacketProcessor(log);
-        void Send(ushort opcode, byte[] body) => processor.Process(new Packet { Data = Frame(opcode, body), ReceivedAt = Now });
+        // A player info frame: entity, four bytes, flag 1, the name, the server id.
+        pipeline.Feed(Frame(0x3633, [0x39, 0, 0, 0, 0, 1, 5, .. "Alice"u8, 0xD1, 0x07]));
+        void Send(ushort opcode, byte[] body) => pipeline.Feed(Frame(opcode, body));
 
         Send(0x610B, [2, .. Entry(1, 10), .. Entry(2, 20, 1)]);
         Send(0x610C, Body(0x610C, 2, 19));
@@ -103,7 +105,7 @@ public class TicketsTests
         var current = Aion2Tickets.Current!;
         Assert.Equal(("Alice", 2001), (current.Name, current.ServerId));
         Assert.Equal(expected, current.Tickets.ToDictionary(t => t.Key, t => t.Value.Count));
-        Assert.Equal(DateTimeOffset.FromUnixTimeMilliseconds(Now).UtcDateTime, current.SavedAt);
+        Assert.InRange(DateTime.UtcNow - current.SavedAt, TimeSpan.Zero, TimeSpan.FromMinutes(1)); // stamped at receipt
         File.Delete(file);
     }
 
