@@ -28,14 +28,16 @@ public sealed class UpdateCheckerService : IDisposable
     private readonly HttpClient http;
     private readonly ILogger? logger;
     private readonly string appDir;
+    private readonly Uri manifestUri;
 
     public UpdateCheckerService(ILogger<UpdateCheckerService> logger)
         : this(logger, new HttpClientHandler(), AppContext.BaseDirectory, System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version)
     {
     }
 
-    internal UpdateCheckerService(ILogger? logger, HttpMessageHandler handler, string appDir, Version? currentVersion)
+    internal UpdateCheckerService(ILogger? logger, HttpMessageHandler handler, string appDir, Version? currentVersion, Uri? manifestUri = null)
     {
+        this.manifestUri = manifestUri ?? ManifestUri;
         this.logger = logger;
         this.appDir = Path.TrimEndingDirectorySeparator(appDir);
         CurrentVersion = UpdateManifest.Normalize(currentVersion ?? new Version(0, 0, 0));
@@ -84,8 +86,8 @@ public sealed class UpdateCheckerService : IDisposable
         timeout.CancelAfter(CheckTimeout);
         try
         {
-            var json = await http.GetStringAsync(ManifestUri, timeout.Token).ConfigureAwait(false);
-            Available = UpdateManifest.Parse(json, ManifestUri);
+            var json = await http.GetStringAsync(manifestUri, timeout.Token).ConfigureAwait(false);
+            Available = UpdateManifest.Parse(json, manifestUri);
             Error = null;
             Changed?.Invoke();
             return Available;
