@@ -11,4 +11,6 @@ public sealed class Skill
     public string? Icon { get; init; }
     public int ClassId { get; init; }
     public bool[] SpecializationFlags { get; init; } = Array.Empty<bool>();
+    /// <summary>The skill's cooldown from the game data, when it knows it.</summary>
+    public double? CooldownSeconds { get; init; }
 }
