@@ -162,4 +162,127 @@ public class EntityAndSessionTests
         Assert.Equal("Guardián del Roble", data.GetMobName(BossNpc));
         Assert.Equal(("Alba", "1999"), (ServerMap.GetName(1001), ServerMap.GetName(1999)));
     }
+
+    // Through the pipeline: stream bytes in, state out of the tracker and the session manager.
+    private readonly TestPipeline pipe = new();
+    private EntityTracker Entities => pipe.Get<EntityTracker>();
+    private CombatSessionManager Session => pipe.Get<CombatSessionManager>();
+    private static byte[] Frame(ushort opcode, params byte[][] parts) => TestPipeline.Frame(opcode, TestPipeline.Concat(parts));
+    private static byte[] Var(long value) => TestPipeline.Var(value);
+    private static byte[] U32(int value) => BitConverter.GetBytes(value);
+    private static byte[] Name(string name) => [1, (byte)name.Length, .. System.Text.Encoding.UTF8.GetBytes(name)];
+    private static byte[] Hp(int entity, long hp, long max) => Frame(0x921B, Var(entity), Var(hp), Var(max));
+    private static byte[] RemainHp(int entity, long hp) => Frame(0x8D00, Var(entity), Var(0), Var(0), Var(0), BitConverter.GetBytes(hp));
+
+    [Fact]
+    public void Zone_enter_frame_sets_the_map_and_clears_the_last_maps_targets()
+    {
+        pipe.Feed(Hp(Boss, 900, 1000));
+        pipe.Feed(Frame(0x3621, U32(0), U32(BossMap)));
+        Assert.Equal(BossMap, Session.CurrentMapId);
+        Assert.Null(Entities.GetTargetMob(Boss));
+    }
+
+    [Fact]
+    public void Player_info_frame_names_the_local_player_with_server_power_and_entity()
+    {
+        pipe.Feed(Frame(0x3633, Var(4321), U32(0), Name("Lyra"), [0xE9, 0x03, 7], U32(55000)));
+        var me = Entities.GetPlayerEntity(4321)!;
+        Assert.Equal(("Lyra", "Alba", 1001, 55000), (Entities.LocalPlayerName, me.ServerName, me.ServerId, me.CombatPower));
+        Assert.Equal((4321, 1001), (Session.LocalEntityId, pipe.Get<FieldBossMonitor>().CurrentServerId));
+    }
+
+    [Fact]
+    public void Identity_record_names_another_player()
+    {
+        pipe.Feed(Frame(0x1234, [0x44, 0x36], Var(777), U32(0), Name("Rival")));
+        Assert.True(Entities.IsRecognizedPlayer(777));
+        Assert.Equal("Rival", Entities.GetPlayerEntity(777)!.Name);
+        Assert.False(Entities.IsCurrentPlayer(777));
+    }
+
+    [Fact]
+    public void Hp_frames_track_a_target_and_its_death_ends_the_own_fight_with_a_kill_frame()
+    {
+        var frames = new List<FieldBossFrame>();
+        pipe.Get<FieldBossMonitor>().FrameParsed += frames.Add;
+        pipe.Feed(Frame(0x3621, U32(0), U32(BossMap)));
+        pipe.Feed(Hp(Boss, 1000, 1000));
+        Assert.Equal((1000L, 1000L, true), (Entities.GetTargetMob(Boss)!.HpCurrent, Entities.GetTargetMob(Boss)!.HpTotal,
+            Entities.GetTargetMob(Boss)!.HpTotalConfirmed));
+        Entities.GetTargetMob(Boss)!.MobCode = BossNpc;
+        Session.NoteLocalEntity(Me);
+        Session.RegisterDamage(Hit(Me, Boss, 600, 0));
+
+        pipe.Feed(TestPipeline.Concat(RemainHp(Boss, 400), RemainHp(Boss + 1, 0)));
+        var fight = Assert.Single(Session.GetOwnBossFights(TimeSpan.Zero));
+        Assert.Equal(40, Assert.Single(fight.BossLife).Percent);
+        Assert.Null(Entities.GetTargetMob(Boss + 1));
+
+        pipe.Feed(RemainHp(Boss, 0));
+        Assert.True(fight.Ended);
+        Assert.Equal(BossNpc, Assert.Single(Assert.Single(frames).Bosses).NpcId);
+    }
+
+    [Fact]
+    public void Stats_frame_gives_the_out_of_combat_stats_snapshot()
+    {
+        pipe.Feed(Frame(0x3649, [0, 0], Var(2), [1, 0], U32(1200), [2, 0], U32(-1)));
+        Assert.Equal(new Dictionary<ushort, int> { [1] = 1200, [2] = -1 }, Session.GetOutOfCombatPlayerStatSnapshot()!.Stats.All);
+    }
+
+    [Fact]
+    public void Skill_list_and_update_frames_fill_the_skills_snapshot()
+    {
+        var changes = 0;
+        Session.CharacterSkillsChanged += () => changes++;
+        byte[] Entry(int id, byte level) => [0, .. U32(id), level, level, 0, 0, 0, 0, 0, 0, 0, 0, 0];
+        pipe.Feed(Frame(0x5100, Var(2), Entry(11010000, 3), Entry(11020000, 1)));
+        pipe.Feed(Frame(0x3813, [0], U32(11020000), [0], U32(11020000), [5, 2]));
+        var skills = Session.GetSkillsSnapshot();
+        Assert.Equal([new(11010000, 3, 3), new(11020000, 5, 2)], skills.Skills);
+        Assert.True(skills.SkillsComplete && skills.UpdatedAtUtc is not null && !skills.BarComplete);
+        Assert.Equal(2, changes);
+    }
+
+    [Fact]
+    public void Skill_cast_frame_keeps_the_cast_of_its_entity()
+    {
+        pipe.Feed(Frame(0x3802, Var(4321), [0], U32(11010120), [0], [0], Var(9000), U32(0), Var(0), [0], Var(6000)));
+        var cast = Assert.Single(Session.GetCasts(4321));
+        Assert.Equal((11010000, "Tajo feroz"), (cast.SkillId, cast.Name));
+    }
+
+    [Fact]
+    public void Cooldown_frames_give_timers_that_count_down()
+    {
+        pipe.Feed(Frame(0x3847, [2], U32(11010000), Var(10000), U32(12010000), Var(0)));
+        var first = Assert.Single(Session.GetSkillCooldowns());
+        Thread.Sleep(30);
+        var later = Assert.Single(Session.GetSkillCooldowns());
+        Assert.Equal(("Tajo feroz", TimeSpan.FromSeconds(10)), (later.Name, later.Duration));
+        Assert.InRange(later.TimeLeft, TimeSpan.FromSeconds(9), first.TimeLeft - TimeSpan.FromMilliseconds(20));
+    }
+
+    [Fact]
+    public void Waiting_room_frames_set_ready_states_and_the_closed_room_makes_the_next_map_the_party_dungeon()
+    {
+        pipe.Feed(TestPipeline.Concat(Frame(0x9715, [1]), Frame(0x9716, U32(42), U32(0), [1]), Frame(0x971D)));
+        Assert.True(Entities.LocalReady && Entities.MembersReady[42]);
+        pipe.Feed(TestPipeline.Concat(Frame(0x3621, U32(0), U32(5000)), Hp(Boss, 10, 10), Frame(0x3621, U32(0), U32(5000))));
+        Assert.Equal(5000, Entities.CurrentPartyDungeonId);
+        Assert.Null(Entities.GetTargetMob(Boss));
+        pipe.Feed(Frame(0x972A));
+        Assert.Equal(0, Entities.CurrentPartyDungeonId);
+        Assert.False(Entities.LocalReady);
+    }
+
+    [Fact]
+    public void Startup_scope_records_set_and_reset_the_scope()
+    {
+        pipe.Feed(Frame(0x3806, Var(300), new byte[6]));
+        Assert.Equal(300, Entities.StartupScope);
+        pipe.Feed(Frame(0x3623, [0]));
+        Assert.Equal(0, Entities.StartupScope);
+    }
 }
