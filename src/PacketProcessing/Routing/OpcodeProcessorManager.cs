@@ -8,12 +8,12 @@ namespace AionDpsMeter.Services.PacketProcessing.Routing;
 
 /// <summary>
 /// Creates every class that carries [PacketOpcode] through the given services and hands each
-/// packet to the processor registered for its opcode.
+/// packet to the processors registered for its opcode (two classes may claim the same one).
 /// </summary>
 public sealed class OpcodeProcessorManager
 {
     private readonly ILogger<OpcodeProcessorManager> logger;
-    private readonly Dictionary<ushort, IOpcodeProcessor> processors = [];
+    private readonly Dictionary<ushort, List<IOpcodeProcessor>> processors = [];
 
     public OpcodeProcessorManager(IServiceProvider services, ILogger<OpcodeProcessorManager> logger)
     {
@@ -24,13 +24,17 @@ public sealed class OpcodeProcessorManager
             if (opcodes.Count == 0) continue;
             // One instance per class, shared by all the opcodes it claims.
             var processor = (IOpcodeProcessor)ActivatorUtilities.CreateInstance(services, type);
-            foreach (var attribute in opcodes) processors[attribute.Opcode] = processor;
+            foreach (var attribute in opcodes)
+            {
+                if (!processors.TryGetValue(attribute.Opcode, out var list)) processors[attribute.Opcode] = list = [];
+                list.Add(processor);
+            }
         }
     }
 
     /// <summary>
     /// Dispatches by the little-endian u16 after the leading varint. An opcode without a processor
-    /// is skipped; a processor that throws is logged and the packet dropped.
+    /// is skipped; a processor that throws is logged and the others still get the packet.
     /// </summary>
     public void Process(Packet packet)
     {
@@ -38,15 +42,18 @@ public sealed class OpcodeProcessorManager
         var used = data.ReadVarInt(0).BytesUsed;
         if (used < 1 || used + 2 > data.Length) return;
         var opcode = (ushort)(data[used] | (data[used + 1] << 8));
-        if (!processors.TryGetValue(opcode, out var processor)) return;
-        try
+        if (!processors.TryGetValue(opcode, out var list)) return;
+        foreach (var processor in list)
         {
-            processor.Process(packet);
-        }
-        catch (Exception ex)
-        {
-            logger.LogError(ex, "Processor {Processor} failed on opcode 0x{Opcode:X4} ({Bytes} bytes)",
-                processor.GetType().Name, opcode, data.Length);
+            try
+            {
+                processor.Process(packet);
+            }
+            catch (Exception ex)
+            {
+                logger.LogError(ex, "Processor {Processor} failed on opcode 0x{Opcode:X4} ({Bytes} bytes)",
+                    processor.GetType().Name, opcode, data.Length);
+            }
         }
     }
 }
