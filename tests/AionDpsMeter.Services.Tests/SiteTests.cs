@@ -5,6 +5,7 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using AionDpsMeter.Core.Models;
 using AionDpsMeter.Core.Services;
 using AionDpsMeter.Services.Aion2;
 using AionDpsMeter.Services.Models;
@@ -75,11 +76,12 @@ public class SiteTests(SiteFixture site) : IClassFixture<SiteFixture>
     {
         var (map, npc) = FirstMap();
         var settings = site.Settings("cuenta-jefes");
-        var monitor = new FieldBossMonitor();
+        var game = new TestPipeline();
+        var monitor = game.Get<FieldBossMonitor>();
         using var reporter = new FieldBossReporter(monitor, settings, NullLogger<FieldBossReporter>.Instance);
         monitor.SetServerId(7);
         var next = DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeMilliseconds();
-        Assert.True(monitor.ProcessFrame(Frame(map, next), DateTime.UtcNow));
+        game.Feed(TestPipeline.Frame(0x9101, Frame(map, next)[2..]));
         await reporter.LastSend;
         Assert.Contains("Enviada ✓ (1 bosses) · fix #", reporter.Status);
         Assert.NotEmpty(settings.FieldBossDeviceKey);
@@ -123,6 +125,39 @@ public class SiteTests(SiteFixture site) : IClassFixture<SiteFixture>
         await other.SendLocalAsync();
         await one.SyncAsync();
         Assert.Equal("1202", first.TrackedFieldBossIds);
+    }
+
+    [Fact]
+    public async Task Own_boss_damage_is_posted_and_the_party_rows_come_back()
+    {
+        var (map, npc) = FirstMap();
+        FightDamageSharer Meter(string character, string token)
+        {
+            var monitor = new FieldBossMonitor();
+            monitor.SetServerId(7);
+            var entities = new EntityTracker(NullLogger<EntityTracker>.Instance);
+            var sessions = new CombatSessionManager(entities, monitor, NullLogger<CombatSessionManager>.Instance);
+            entities.SetSessionPlayerName(1, character, 0, "", true, 7);
+            sessions.NoteLocalEntity(1);
+            sessions.EnterMap(map);
+            entities.UpdateValidatedTargetHealth(5000, 900, 1000);
+            entities.GetTargetMob(5000)!.MobCode = npc;
+            sessions.RegisterDamage(new PlayerDamage { SourceEntity = new(1), TargetEntity = new(5000), Skill = new Skill { Id = 11010000, ClassId = 11 },
+                Damage = 1234, DateTime = DateTime.UtcNow });
+            return new FightDamageSharer(sessions, entities, monitor, () => new FieldBossSharingOptions(true, site.Api, token), () => "",
+                NullLogger.Instance, new HttpClientHandler(), () => DateTime.UtcNow, false);
+        }
+        using var one = Meter("Lyra", "cuenta-lyra");
+        using var other = Meter("Tomo", "cuenta-tomo");
+        await one.TickAsync();
+        Assert.EndsWith("ningún otro miembro con el meter en este jefe.", one.Status);
+        await other.TickAsync();
+        await one.TickAsync();
+        Assert.EndsWith("Daño enviado; 1 compañero con el meter en este jefe.", one.Status);
+
+        using var revoked = Meter("Kaisa", "revocado");
+        await revoked.TickAsync();
+        Assert.EndsWith("El bot ya no reconoce este meter: vuelve a vincularlo.", revoked.Status);
     }
 
     [Fact]
