@@ -89,24 +89,13 @@ public class SharingPayloadTests
             MeterLinkClient.VerificationMessage(404, "other", null, "Ana").Message);
         Assert.False(MeterLinkClient.VerificationMessage(500, null, null, "Ana").Verified);
 
-        var client = new MeterLinkClient(new Settings { FieldBossApiUrl = "https://site.example.test/api/v1/" });
+        var settings = new AppSettingsService(Path.Combine(Directory.CreateTempSubdirectory().FullName, "s.json"))
+            { FieldBossApiUrl = "https://site.example.test/api/v1/" };
+        var client = new MeterLinkClient(settings);
         var page = client.CharacterSuggestionsPage([("Ana|x", "Uno~"), ("ana|x", "Dos"), (" ", "Tres"), ("Bea", "")]);
         Assert.Equal("https://site.example.test/cuenta?pjs=Anax~Uno|Bea", Uri.UnescapeDataString(page!.AbsoluteUri));
         Assert.Null(client.CharacterSuggestionsPage([]));
-        Assert.Null(new MeterLinkClient(new Settings { FieldBossApiUrl = "http://site.example.test/" }).CharacterSuggestionsPage([("Ana", "")]));
-    }
-
-    private sealed class Settings : IAppSettingsService
-    {
-        public string FieldBossApiUrl { get; set; } = string.Empty;
-        public string FieldBossApiToken { get; set; } = string.Empty;
-        public bool ShareFieldBosses { get; set; }
-        public bool ShareBossLists { get; set; }
-        public bool SharePetSpawns { get; set; }
-        public string FieldBossDeviceKey { get; set; } = string.Empty;
-        public string TrackedFieldBossIds { get; set; } = string.Empty;
-        public string FavoriteBossSyncState { get; set; } = string.Empty;
-        public string LastCharacterName { get; set; } = string.Empty;
-        public event EventHandler? SettingsChanged { add { } remove { } }
+        settings.FieldBossApiUrl = "http://site.example.test/"; // plain http only towards loopback
+        Assert.Null(client.CharacterSuggestionsPage([("Ana", "")]));
     }
 }
