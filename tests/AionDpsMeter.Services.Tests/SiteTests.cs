@@ -268,11 +268,17 @@ public class SiteTests(SiteFixture site) : IClassFixture<SiteFixture>
         using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
             archive.CreateEntry(UpdateCheckerService.ExeName);
         var bytes = File.ReadAllBytes(zip);
-        File.WriteAllText(Path.Combine(site.Files, "latest.json"), JsonSerializer.Serialize(new { version = "1.2.0", date = "2025-01-01",
-            url = site.Https + "/meter-1.2.0.zip", sha256 = Convert.ToHexStringLower(SHA256.HashData(bytes)), size = bytes.Length }));
+        void Publish(string sha) => File.WriteAllText(Path.Combine(site.Files, "latest.json"), JsonSerializer.Serialize(new { version = "1.2.0",
+            date = "2025-01-01", url = site.Https + "/meter-1.2.0.zip", sha256 = sha, size = bytes.Length }));
         var appDir = Directory.CreateDirectory(Path.Combine(Directory.CreateTempSubdirectory().FullName, "Updater")).Parent!.FullName;
         File.WriteAllText(Path.Combine(appDir, "Updater", "actualizar.ps1"), "# vacío");
         using var updates = new UpdateCheckerService(null, SiteFixture.Trusting(), appDir, new Version(1, 1, 0), new Uri(site.Https + "/latest.json"));
+        // A zip that is not the published one is refused before anything is extracted.
+        Publish(new string('0', 64));
+        Assert.Equal(UpdateCheckOutcome.Newer, await updates.CheckNowAsync());
+        await Assert.ThrowsAsync<InvalidDataException>(updates.InstallAsync);
+        Assert.False(Directory.Exists(Path.Combine(appDir, UpdateCheckerService.WorkFolder, "staging")));
+        Publish(Convert.ToHexStringLower(SHA256.HashData(bytes)));
         Assert.Equal(UpdateCheckOutcome.Newer, await updates.CheckNowAsync());
         // The PowerShell that takes over exists only on Windows; everything before it has run.
         try { await updates.InstallAsync(); } catch (Win32Exception) when (!OperatingSystem.IsWindows()) { }
