@@ -30,10 +30,7 @@ public class TicketsTests
         _ => Entry(id, count),
     };
 
-    static byte[] Var(int v) => v < 0x80 ? [(byte)v] : [(byte)(v | 0x80), .. Var(v >> 7)];
-
-    // Leading varint L with frame = L + varintBytes - 4, so L = opcode + body + 4 whatever its width.
-    static byte[] Frame(ushort opcode, byte[] body) => [.. Var(body.Length + 6), (byte)opcode, (byte)(opcode >> 8), .. body];
+    static byte[] Frame(ushort opcode, byte[] body) => TestPipeline.Frame(opcode, body);
 
     static bool Parse(ushort opcode, byte[] body)
     {

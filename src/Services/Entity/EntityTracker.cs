@@ -87,11 +87,9 @@ public sealed class EntityTracker(ILogger<EntityTracker> logger)
     {
         lock (gate)
         {
-            if (!mobs.TryGetValue(entityId, out var mob))
+            if (!mobs.ContainsKey(entityId))
                 return false;
-            mob.HpCurrent = current;
-            mob.HpObservedAt = DateTime.Now;
-            logger.LogInformation("Target {EntityId} HP {Current}/{Total}.", entityId, current, mob.HpTotal);
+            UpdateHealth(entityId, current, null);
             return true;
         }
     }

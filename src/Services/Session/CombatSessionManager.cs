@@ -143,7 +143,7 @@ public sealed class CombatSessionManager
             pvp.Accept(hit);
             if (hit.SourceEntity.Id != LocalEntityId || LocalEntityId == 0)
                 return;
-            var fight = fights.FirstOrDefault(f => f.BossEntity == hit.TargetEntity.Id && !f.Ended);
+            var fight = RunningFight(hit.TargetEntity.Id);
             if (fight is null)
             {
                 var npc = entities.GetTargetMob(hit.TargetEntity.Id)?.MobCode ?? 0;
@@ -165,6 +165,9 @@ public sealed class CombatSessionManager
         }
     }
 
+    /// <summary>The own fight still running against this entity; call under the gate.</summary>
+    private OwnBossFight? RunningFight(int entityId) => fights.FirstOrDefault(f => f.BossEntity == entityId && !f.Ended);
+
     public PvpSessionSnapshot GetPvpSnapshot()
     {
         lock (gate) return pvp.Snapshot();
@@ -176,7 +179,7 @@ public sealed class CombatSessionManager
         OwnBossFight? fight;
         lock (gate)
         {
-            fight = fights.FirstOrDefault(f => f.BossEntity == entityId && !f.Ended);
+            fight = RunningFight(entityId);
             if (fight is null)
                 return;
             fight.Ended = true;
@@ -192,7 +195,7 @@ public sealed class CombatSessionManager
     {
         lock (gate)
         {
-            var fight = fights.FirstOrDefault(f => f.BossEntity == entityId && !f.Ended);
+            var fight = RunningFight(entityId);
             if (fight is null || entities.GetTargetMob(entityId) is not { HpTotal: > 0 } mob)
                 return;
             fight.BossLife.Add(new LifeSample(DateTime.Now, mob.HpCurrent * 100.0 / mob.HpTotal));
