@@ -104,6 +104,20 @@ public class EntityAndSessionTests
     }
 
     [Fact]
+    public void A_map_change_drops_the_pvp_totals_and_the_same_map_keeps_them()
+    {
+        entities.SetSessionPlayerName(Me, "Yo", 1000, "Alba", true);
+        entities.SetSessionPlayerName(Other, "Rival", 0, "Brisa", false);
+        session.EnterMap(100);
+        session.RegisterDamage(Hit(Me, Other, 400, 0));
+
+        session.EnterMap(100);
+        Assert.Equal(2, session.GetPvpSnapshot().Players.Count);
+        session.EnterMap(200);
+        Assert.Empty(session.GetPvpSnapshot().Players);
+    }
+
+    [Fact]
     public void A_cooldown_counts_down_and_an_update_sets_its_time_left()
     {
         TimedEvent Cd(int seconds) => new() { Id = 11010000, Name = "Tajo feroz", IconUrl = "", Duration = TimeSpan.FromSeconds(seconds) };

@@ -95,7 +95,7 @@ public sealed class CombatSessionManager
         lock (gate) return skills;
     }
 
-    /// <summary>True when the map changed. Casts are dropped with the old map, whose entity ids end with it.</summary>
+    /// <summary>True when the map changed. Casts and PvP totals are dropped with the old map, whose entity ids end with it.</summary>
     public bool EnterMap(int mapId)
     {
         lock (gate)
@@ -104,6 +104,7 @@ public sealed class CombatSessionManager
                 return false;
             CurrentMapId = mapId;
             casts.Clear();
+            pvp.Reset();
         }
         logger.LogInformation("Entered map {MapId}.", mapId);
         return true;
