@@ -16,7 +16,7 @@ public sealed class HistoryPlayerSupport
     /// <summary>Damage taken by this player, by attacker.</summary>
     public List<HistoryAmount> DamageTaken { get; init; } = [];
     /// <summary>Casts on the target, chronologically.</summary>
-    public List<CastMark> Casts { get; set; }
+    public List<CastMark> Casts { get; set; } = [];
     /// <summary>Every death this player had during the encounter, with the preceding hits.</summary>
     public List<DeathRecap> Deaths { get; set; } = [];
     /// <summary>Debuffs which the encounter target carried.</summary>

@@ -225,6 +225,7 @@ public class FightAnalysisTests
         Assert.Equal([new("Esbirro", 90, 1), new HistoryAmount("Jefe", 80, 2)], p.DamageTaken);
         Assert.Equal([new("Luz", 60, 1, "luz"), new HistoryAmount("Cura", 50, 2, "cura")], p.HealingDone);
         Assert.Equal([new("Eva", 25, 1), new HistoryAmount("Ana", 10, 1)], p.HealingReceived);
+        Assert.Empty(p.Casts);
     }
 
     [Fact]
