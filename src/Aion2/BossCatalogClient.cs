@@ -69,9 +69,10 @@ public sealed class BossCatalogClient
 
             if (json == null)
             {
-                // A response that fails to parse has already been written to the cache, so it is
-                // reread and fails again until it ages out.
+                // Parsed before it is cached, so a response that fails to parse is never written
+                // and the next start downloads it again.
                 json = await http.GetStringAsync(new Uri(site, "api/v1/catalog")).ConfigureAwait(false);
+                Parse(json, site);
                 Directory.CreateDirectory(Path.GetDirectoryName(cachePath)!);
                 await File.WriteAllTextAsync(cachePath, json).ConfigureAwait(false);
             }
@@ -99,9 +100,8 @@ public sealed class BossCatalogClient
         var response = JsonSerializer.Deserialize<CatalogResponse>(json)
                        ?? new CatalogResponse(null);
 
-        // ToDictionary throws on a repeated npc value, and that ArgumentException is not in the
-        // caught set, so one duplicate boss aborts the whole load.
-        return (response.Bosses ?? new List<CatalogBoss>()).ToDictionary(
+        // A repeated npc keeps its first entry, so one duplicate boss does not abort the load.
+        return (response.Bosses ?? new List<CatalogBoss>()).DistinctBy(b => b.Npc).ToDictionary(
             b => b.Npc,
             b =>
             {

@@ -225,9 +225,8 @@ public sealed class FieldBossReporter : IDisposable
                 SetStatus("Lista recibida sin cambios; ya estaba enviada.", problem: false);
                 return;
             }
-            // Recorded before the send, so a failing send still suppresses identical frames;
-            // retries reach this check again with the same key and are skipped within five
-            // minutes.
+            // Recorded before the send, so identical frames are skipped while it is in flight; a
+            // send that fails and is retried forgets it, so the retry goes out.
             lastSent[frame.MapId] = (key, now);
         }
 
@@ -289,6 +288,8 @@ public sealed class FieldBossReporter : IDisposable
 
     private void RetryLater(FieldBossFrame frame, int attempt)
     {
+        // Not sent, so the next identical frame or the retry is not taken for already sent.
+        lock (gate) lastSent.Remove(frame.MapId);
         // With MaxAttempts 3, attempt 3 failing schedules nothing more.
         if (attempt >= MaxAttempts) return;
 
@@ -360,6 +361,12 @@ public sealed class FieldBossReporter : IDisposable
         {
             logger.LogInformation(ex, "Field boss site not reachable; will retry.");
             SetStatus("El bot no está accesible; se vuelve a intentar.", problem: true);
+            RetryLater(frame, attempt);
+        }
+        catch (JsonException)
+        {
+            // The device key answer was not JSON: no key, as when none is handed out.
+            SetStatus("No hay uno guardado y no se pudo registrar una nueva clave; se vuelve a intentar.", problem: true);
             RetryLater(frame, attempt);
         }
     }

@@ -78,9 +78,10 @@ public sealed class LegionBoardClient : IDisposable
         {
             return await timer.WaitForNextTickAsync(lifetime.Token).ConfigureAwait(false);
         }
-        catch (OperationCanceledException)
+        catch (Exception e) when (e is OperationCanceledException or ObjectDisposedException)
         {
-            // Cancellation ends the loop quietly instead of faulting the unobserved task.
+            // Cancellation, or Dispose while a refresh was running, ends the loop quietly instead
+            // of faulting the unobserved task.
             return false;
         }
     }

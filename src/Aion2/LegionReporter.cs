@@ -16,8 +16,8 @@ namespace AionDpsMeter.Services.Aion2;
 /// POST /api/v1/legion/roster — Authorization: Bearer token (the meter's, stored by linking it)
 /// </code>
 ///
-/// It only resends if something changed, and not more than once every 30 minutes if nothing
-/// changed.
+/// It only resends if something changed or the last send failed, and not more than once every 30
+/// minutes if nothing changed.
 /// </summary>
 public sealed class LegionReporter : IDisposable
 {
@@ -146,8 +146,8 @@ public sealed class LegionReporter : IDisposable
                 return;
             }
             // This records the send before it happens, so a second roster arriving while this one
-            // is in flight is skipped as a duplicate. A failed send is still recorded, so an
-            // identical roster is not retried for 30 minutes.
+            // is in flight is skipped as a duplicate. A failed send forgets it, so an identical
+            // roster goes out again.
             lastSent = (body, at);
         }
 
@@ -169,6 +169,7 @@ public sealed class LegionReporter : IDisposable
             if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
                 SetStatus("Lista recibida, pero el Web ha rechazado el token del meter: úsa /meter vincular de nuevo.", true);
+                lock (gate) lastSent = null;
                 return;
             }
             if (!response.IsSuccessStatusCode)
@@ -180,6 +181,7 @@ public sealed class LegionReporter : IDisposable
                     ? "Lista recibida, pero la Web exige un cliente más nuevo del Aion2 (dStone y DActionbar.dll). La lista se enviará en cuanto se acceda desde uno actualizado."
                     : "Lista recibida, pero la Web rechazó el envío." + (problem is null ? $" El servidor respondió HTTP {(int)response.StatusCode}." : $" Error: {problem}");
                 SetStatus(message, true);
+                lock (gate) lastSent = null;
                 logger.LogDebug("Legion roster rejected by Web: {Status} {Problem}", (int)response.StatusCode, problem);
                 return;
             }
@@ -205,6 +207,7 @@ public sealed class LegionReporter : IDisposable
             // wording for a timeout.
             var timeout = reason is TaskCanceledException;
             SetStatus("Lista recibida, pero no se pudo enviar a la Web" + $"{(timeout ? " (ha agotado el tiempo de espera)" : $": {reason.Message}")}.", true);
+            lock (gate) lastSent = null;
             logger.LogDebug("Could not send legion roster to Web: {Reason}", reason.Message);
         }
     }

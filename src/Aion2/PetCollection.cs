@@ -122,10 +122,10 @@ public sealed class PetCollection
     void Save()
     {
         if (file == null) return;
-        // Write failures are swallowed; the in-memory state stays current and the next change
-        // retries the write.
+        // Write failures, denied access included, are swallowed; the in-memory state stays current
+        // and the next change retries the write.
         try { File.WriteAllText(file, JsonSerializer.Serialize(saved)); }
-        catch (IOException) { }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
     }
 
     static Saved Load(string? file)
@@ -135,7 +135,7 @@ public sealed class PetCollection
         try { return file != null && File.Exists(file)
             ? JsonSerializer.Deserialize<Saved>(File.ReadAllText(file)) ?? new()
             : new(); }
-        catch (Exception e) when (e is IOException or JsonException) { return new(); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException) { return new(); }
     }
 
     sealed class Saved

@@ -115,7 +115,7 @@ public static class WorldPackets
         if ((b[p] != 0x00 || b[p + 1] != 0x00) && (b[p] != 0x07 || b[p + 1] != 0x02) || b[p + 2] != 0x01)
             return null;
         p += 3;
-        var u64 = BinaryPrimitives.ReadUInt32LittleEndian(b[p..]);
+        var u64 = BinaryPrimitives.ReadUInt64LittleEndian(b[p..]);
         p += 8;
         if (u64 is < 11_000_000 or >= 20_000_000)
             return null;

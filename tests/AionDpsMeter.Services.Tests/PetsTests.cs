@@ -159,6 +159,12 @@ public class PetsTests
         // 1001 went from 0 to 7 registered, covering its 4 picks; 1002 from 0 to 1, leaving 1.
         Assert.Equal(new PetState(1001, 1, 2, 0), collection.Get(1001));
         Assert.Equal(new PetState(1002, 0, 1, 1), collection.Get(1002));
+
+        // A plan file that cannot be written (a folder stands at its path) keeps the pick in memory.
+        var unwritable = new PetCollection(Directory.CreateTempSubdirectory().FullName);
+        unwritable.Changed += () => changes++;
+        Assert.True(unwritable.AddPicked(1001));
+        Assert.Equal((2, 1), (changes, unwritable.Get(1001).Picked));
     }
 
     static byte[] BossFrame(int map, params (int Slot, bool Alive, float X, float Y, long Ms)[] slots)

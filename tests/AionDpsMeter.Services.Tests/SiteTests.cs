@@ -93,6 +93,26 @@ public class SiteTests(SiteFixture site) : IClassFixture<SiteFixture>
     }
 
     [Fact]
+    public async Task A_list_the_site_did_not_get_goes_out_on_the_retry()
+    {
+        var endpoint = "http://127.0.0.1:1/api/v1/";
+        var monitor = new FieldBossMonitor();
+        monitor.SetServerId(8);
+        using var reporter = new FieldBossReporter(monitor, () => new FieldBossSharingOptions(true, endpoint, "cuenta-reintento"),
+            NullLogger.Instance, new HttpClientHandler(), () => DateTime.UtcNow) { RetryDelay = TimeSpan.FromMilliseconds(300) };
+        monitor.ProcessFrame(Frame(FirstMap().Map, DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeMilliseconds()), DateTime.UtcNow);
+        await reporter.LastSend;
+        Assert.EndsWith("El bot no está accesible; se vuelve a intentar.", reporter.Status);
+
+        var retried = new TaskCompletionSource();
+        reporter.StatusChanged += () => retried.TrySetResult();
+        endpoint = site.Api;
+        await retried.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await reporter.LastSend;
+        Assert.Contains("Enviada ✓ (1 bosses)", reporter.Status);
+    }
+
+    [Fact]
     public async Task Signed_report_is_refused_with_401_once_token_or_body_differ()
     {
         using var http = new HttpClient();
