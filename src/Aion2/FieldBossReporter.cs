@@ -269,6 +269,8 @@ public sealed class FieldBossReporter : IDisposable
             saveDeviceKey(key);
             return key;
         }
+        // An answer that is not JSON is a failure too, so the caller retries.
+        catch (JsonException) { return null; }
         finally { registering.Release(); }
     }
 
@@ -361,12 +363,6 @@ public sealed class FieldBossReporter : IDisposable
         {
             logger.LogInformation(ex, "Field boss site not reachable; will retry.");
             SetStatus("El bot no está accesible; se vuelve a intentar.", problem: true);
-            RetryLater(frame, attempt);
-        }
-        catch (JsonException)
-        {
-            // The device key answer was not JSON: no key, as when none is handed out.
-            SetStatus("No hay uno guardado y no se pudo registrar una nueva clave; se vuelve a intentar.", problem: true);
             RetryLater(frame, attempt);
         }
     }
