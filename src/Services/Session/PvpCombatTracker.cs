@@ -134,7 +134,7 @@ internal sealed class PvpCombatTracker
             // HP comes from mob tracking for the same id and stays null until observed or
             // confirmed.
             var mob = _entities.GetTargetMob(p.Key);
-            var snapshot = new PvpPlayerSnapshot(
+            return new PvpPlayerSnapshot(
                 p.Key, Name(p.Key), _entities.IsCurrentPlayer(p.Key), p.Value.Damage, p.Value.Received,
                 p.Value.Damage / seconds,
                 p.Value.Hits > 0 ? p.Value.Critical * 100.0 / p.Value.Hits : 0)
@@ -144,7 +144,6 @@ internal sealed class PvpCombatTracker
                 HpMaximumKnown = mob?.HpTotalConfirmed == true && mob.HpTotal > 0,
                 HpObservedAt = mob?.HpObservedAt
             };
-            return snapshot;
         }
         // Players are listed by damage, exchanges newest first. A skill row exists only after a
         // counted hit, so its Hits is at least 1.
