@@ -166,7 +166,7 @@ public static class FightAnalyzer
         var damage = hits.Sum(h => h.Damage);
         var uses = UseTimes(hits, casts);
 
-        var row = new SkillRow
+        return new SkillRow
         {
             SkillId = hits[0].Skill.Id,
             Name = hits[0].Skill.Name,
@@ -198,8 +198,6 @@ public static class FightAnalyzer
             UseTimes = uses,
             BuffsAtUse = BuffsAt(uses, buffs, take: 3)
         };
-
-        return row;
     }
 
     // ── Contexto de cada uso ─────────────────────────────────────────────────
