@@ -507,10 +507,10 @@ public static class FightAnalyzer
     {
         // Excluding a session lets the current fight be compared against records that are not
         // itself.
-        var list = rows.Where(r => exclude is null || r.SessionId != exclude).ToList();
+        var candidates = rows.Where(r => exclude is null || r.SessionId != exclude).ToList();
 
         return new PersonalRecord(
-            list.Where(r => r.Dps > 0).OrderByDescending(r => r.Dps).ThenBy(r => r.At).FirstOrDefault(),
-            list.Where(r => r.ActiveDps > 0).OrderByDescending(r => r.ActiveDps).ThenBy(r => r.At).FirstOrDefault());
+            candidates.Where(r => r.Dps > 0).OrderByDescending(r => r.Dps).ThenBy(r => r.At).FirstOrDefault(),
+            candidates.Where(r => r.ActiveDps > 0).OrderByDescending(r => r.ActiveDps).ThenBy(r => r.At).FirstOrDefault());
     }
 }
