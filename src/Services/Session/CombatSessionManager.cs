@@ -63,8 +63,8 @@ public sealed class CombatSessionManager
     public int CurrentMapId { get; private set; }
     public int LocalEntityId { get; private set; }
 
-    public void SetCharacterSkills(IReadOnlyList<CharacterSkill> list) =>
-        UpdateSkills(s => s with { Skills = list, SkillsComplete = true }, $"{list.Count} skills");
+    public void SetCharacterSkills(IReadOnlyList<CharacterSkill> characterSkills) =>
+        UpdateSkills(s => s with { Skills = characterSkills, SkillsComplete = true }, $"{characterSkills.Count} skills");
 
     public void UpdateCharacterSkill(CharacterSkill skill) =>
         UpdateSkills(s => s with { Skills = SkillsSnapshot.Merge(s.Skills, [skill]) }, $"skill {skill.SkillId} level {skill.Level}");
