@@ -144,7 +144,7 @@ public sealed class EntityTracker(ILogger<EntityTracker> logger)
         }
     }
 
-    // Nothing in this commit reports summons.
+    // Nothing reports summons.
     public bool IsSummon(int entityId) => false;
 
     public bool IsRecognizedPlayer(int entityId)
