@@ -54,27 +54,27 @@ public static class AccountCharacterList
             // timestamp and server reads never run into the next character. The last record runs
             // to the frame end.
             int end = k + 1 < hits.Count ? hits[k + 1].at : frame.Length;
-            int characterId = (int)BinaryPrimitives.ReadUInt32LittleEndian(frame.Slice(rec));
-            int classCode = frame[rec + 4];
+            int classCode = (int)BinaryPrimitives.ReadUInt32LittleEndian(frame.Slice(rec));
+            int faction = frame[rec + 4];
             int level = frame[rec + 6];
             // Values above int.MaxValue are clamped instead of wrapping to negative.
             int itemLevel = (int)Math.Min(int.MaxValue, BinaryPrimitives.ReadUInt32LittleEndian(frame.Slice(rec + 14)));
 
             // 레기온 이름 길이 바이트(0이면 레기온 없음)
             int tail = rec + 38;
-            int opN = frame[tail];
+            int legionLength = frame[tail];
             string legion = null;
-            if (opN is > 0 and <= 40 && tail + 1 + opN <= end
-                                     && Utf8.IsValid(frame.Slice(tail + 1, opN)))
+            if (legionLength is > 0 and <= 40 && tail + 1 + legionLength <= end
+                                     && Utf8.IsValid(frame.Slice(tail + 1, legionLength)))
             {
-                legion = Encoding.UTF8.GetString(frame.Slice(tail + 1, opN));
+                legion = Encoding.UTF8.GetString(frame.Slice(tail + 1, legionLength));
             }
 
-            bool tailOk = opN == 0 || legion != null;
+            bool tailOk = legionLength == 0 || legion != null;
             // With a legion of 5 bytes, stats = rec + 44 and creation is read at rec + 68. With an
             // invalid length, stats sits right after the length byte and the timestamps are
             // skipped.
-            int stats = tail + 1 + (legion == null ? 0 : opN);
+            int stats = tail + 1 + (legion == null ? 0 : legionLength);
 
             long lastMs = 0, createdMs = 0;
             // The creation time sits at stats + 24 and needs 8 bytes, so 32 bytes must fit.
@@ -85,24 +85,24 @@ public static class AccountCharacterList
             }
 
             // 서버 슬롯 탐색: u32 ID, 0 0, u16 서버(1001..2999), u32 0, 타임스탬프
-            int serverId = 0, sid = 0;
+            int serverId = 0, characterId = 0;
             // A slot is 4+2+2+4+8 = 20 bytes, hence q + 20 <= end. The first match wins.
             for (int q = stats + 32; q + 20 <= end; q++)
             {
-                uint sid4 = BinaryPrimitives.ReadUInt32LittleEndian(frame.Slice(q));
-                ushort sdir = BinaryPrimitives.ReadUInt16LittleEndian(frame.Slice(q + 6));
-                if (sid4 > 0 && sid4 < 100_000_000 && frame[q + 4] == 0 && frame[q + 5] == 0
-                    && sdir is >= 1001 and <= 2999
+                uint slotCharacterId = BinaryPrimitives.ReadUInt32LittleEndian(frame.Slice(q));
+                ushort slotServerId = BinaryPrimitives.ReadUInt16LittleEndian(frame.Slice(q + 6));
+                if (slotCharacterId > 0 && slotCharacterId < 100_000_000 && frame[q + 4] == 0 && frame[q + 5] == 0
+                    && slotServerId is >= 1001 and <= 2999
                     && BinaryPrimitives.ReadUInt32LittleEndian(frame.Slice(q + 8)) == 0
                     && Plausible(BinaryPrimitives.ReadUInt64LittleEndian(frame.Slice(q + 12))) > 0)
                 {
-                    sid = (int)sid4;
-                    serverId = sdir;
+                    characterId = (int)slotCharacterId;
+                    serverId = slotServerId;
                     break;
                 }
             }
 
-            roster.Add(new AccountCharacter(name, characterId, classCode, level, itemLevel, legion, lastMs, createdMs, serverId, sid));
+            roster.Add(new AccountCharacter(name, classCode, faction, level, itemLevel, legion, lastMs, createdMs, serverId, characterId));
         }
         return roster;
     }
