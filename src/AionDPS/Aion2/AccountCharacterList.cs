@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Text;
+using System.Text.Unicode;
 
 namespace AionDPS.Aion2;
 
@@ -142,11 +143,5 @@ public static class AccountCharacterList
         }
         name = s;
         return true;
-    }
-
-    private static class Utf8
-    {
-        public static bool IsValid(ReadOnlySpan<byte> bytes)
-            => System.Text.Unicode.Utf8.IsValid(bytes);
     }
 }
