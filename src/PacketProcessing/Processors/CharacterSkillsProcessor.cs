@@ -119,35 +119,35 @@ public sealed class CharacterSkillsProcessor : IOpcodeProcessor
     public static CharacterSkill ReadSkillUpdate(PacketReader reader)
     {
         reader.ReadU8();
-        int num = (int)reader.ReadU32();
+        int skillId = (int)reader.ReadU32();
         reader.ReadU8();
-        int num2 = (int)reader.ReadU32();
+        int repeatedSkillId = (int)reader.ReadU32();
         int level = reader.ReadU8();
         int maxLevel = reader.ReadU8();
         // The id is sent twice. A mismatch or a non-positive id yields null, which Process skips.
-        if (num != num2 || num <= 0)
+        if (skillId != repeatedSkillId || skillId <= 0)
         {
             return null;
         }
-        return new CharacterSkill(num, level, maxLevel);
+        return new CharacterSkill(skillId, level, maxLevel);
     }
 
 
     public static SkillBarSlot ReadSkillBarSlotUpdate(PacketReader reader)
     {
-        // Four u8 fields plus one u32 make 9 bytes, and any other length is rejected.
+        // Five u8 fields plus one u32 make 9 bytes, and any other length is rejected.
         if (reader.Remaining != 9)
         {
             return null;
         }
-        byte b = reader.ReadU8();
+        byte firstByte = reader.ReadU8();
         int emptySlots = reader.ReadU8();
-        int num = reader.ReadU8();
+        int thirdByte = reader.ReadU8();
         int slot = reader.ReadU8();
-        byte b2 = reader.ReadU8();
+        byte fifthByte = reader.ReadU8();
         int skillId = (int)reader.ReadU32();
         // Only slots 0 to 31 and eight-digit skill ids are accepted.
-        if (b != 0 || emptySlots != 0 || num != 0 || b2 != 0 || slot >= 32 || skillId < 10000000 || skillId >= 100000000)
+        if (firstByte != 0 || emptySlots != 0 || thirdByte != 0 || fifthByte != 0 || slot >= 32 || skillId < 10000000 || skillId >= 100000000)
         {
             return null;
         }
@@ -170,63 +170,63 @@ public sealed class CharacterSkillsProcessor : IOpcodeProcessor
     public static SkillSpecialization ReadSpecialization(PacketReader reader)
     {
         int id = (int)reader.ReadU32();
-        int num = reader.ReadU8();
-        int[] array = new int[num];
-        for (int i = 0; i < num; i++)
+        int variantCount = reader.ReadU8();
+        int[] variants = new int[variantCount];
+        for (int i = 0; i < variantCount; i++)
         {
-            int num2 = reader.ReadU8();
-            int num3 = (int)reader.ReadU32();
-            if (num2 >= 1 && num2 <= num)
+            int position = reader.ReadU8();
+            int variantId = (int)reader.ReadU32();
+            if (position >= 1 && position <= variantCount)
             {
-                // Entries are stored by their one-based position. With id 1000 and num3 1030, the
-                // stored value is 3. Positions outside 1..num are ignored and leave 0.
-                array[num2 - 1] = ((num3 > id) ? ((num3 - id) / 10) : 0);
+                // Entries are stored by their one-based position. With id 1000 and variantId 1030, the
+                // stored value is 3. Positions outside 1..variantCount are ignored and leave 0.
+                variants[position - 1] = ((variantId > id) ? ((variantId - id) / 10) : 0);
             }
         }
-        return new SkillSpecialization(id, array);
+        return new SkillSpecialization(id, variants);
     }
 
 
     public static IReadOnlyList<SkillBarSlot> ReadSkillBar(PacketReader reader)
     {
-        int num = reader.ReadU8();
-        List<SkillBarSlot> result = new List<SkillBarSlot>(num);
-        for (int i = 0; i < num; i++)
+        int slotCount = reader.ReadU8();
+        List<SkillBarSlot> result = new List<SkillBarSlot>(slotCount);
+        for (int i = 0; i < slotCount; i++)
         {
-            byte b = reader.ReadU8();
-            int num2 = reader.ReadU8();
+            byte slotType = reader.ReadU8();
+            int slot = reader.ReadU8();
             // Slots not typed 1 carry only an icon id and take 25 bytes.
-            if (b != 1)
+            if (slotType != 1)
             {
                 reader.Skip(9);
                 int iconId = (int)reader.ReadU32();
                 reader.Skip(10);
-                result.Add(new SkillBarSlot(num2, 0, Array.Empty<int>(), iconId));
+                result.Add(new SkillBarSlot(slot, 0, Array.Empty<int>(), iconId));
                 continue;
             }
             reader.Skip(13);
             int id = (int)reader.ReadU32();
-            int num3 = reader.ReadU8();
+            int skillCount = reader.ReadU8();
             // Above four, the padding in the skip below would go negative.
-            if (num3 > 4)
+            if (skillCount > 4)
             {
-                throw new InvalidDataException($"Skill bar slot {num2} lists {num3} skills.");
+                throw new InvalidDataException($"Skill bar slot {slot} lists {skillCount} skills.");
             }
-            List<int> list = new List<int>(num3);
-            for (int j = 0; j < num3; j++)
+            List<int> chain = new List<int>(skillCount);
+            for (int j = 0; j < skillCount; j++)
             {
-                int num4 = (int)reader.ReadU32();
+                int chainSkillId = (int)reader.ReadU32();
                 // The first entry is never kept, and zero entries are dropped.
-                if (j > 0 && num4 != 0)
+                if (j > 0 && chainSkillId != 0)
                 {
-                    list.Add(num4);
+                    chain.Add(chainSkillId);
                 }
             }
             // A skill slot always reserves four u32 entries, so unused ones are skipped as
-            // padding. With num3 = 1 this skips 6 + 12 = 18 bytes, and every skill slot takes 42
+            // padding. With skillCount = 1 this skips 6 + 12 = 18 bytes, and every skill slot takes 42
             // bytes in all.
-            reader.Skip(6 + 4 * (4 - num3));
-            result.Add(new SkillBarSlot(num2, id, list, 0));
+            reader.Skip(6 + 4 * (4 - skillCount));
+            result.Add(new SkillBarSlot(slot, id, chain, 0));
         }
         return result;
     }
