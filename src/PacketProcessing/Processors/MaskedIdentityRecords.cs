@@ -35,9 +35,9 @@ public static class MaskedIdentityRecords
     {
         for (int i = startOffset; i + 9 < frame.Length; i++)
         {
-            bool tagged = frame[i] == 0x33;
+            bool isSelf = frame[i] == 0x33;
             if (frame[i + 1] != 0x36) continue;
-            if (!(tagged || frame[i] == 0x44 || frame[i] == 0x45)) continue;
+            if (!(isSelf || frame[i] == 0x44 || frame[i] == 0x45)) continue;
             var (idValue, idLen) = frame.ReadVarInt(i + 2);
             if (idLen <= 0 || idValue < 1 || idValue > 9999999) continue;
             int at = i + 2 + idLen + 4;
@@ -45,24 +45,24 @@ public static class MaskedIdentityRecords
             if (at + 1 >= frame.Length || (frame[at] & 1) == 0) continue;
             int n = frame[at + 1], off = at + 2, end = off + n;
             if (n < 1 || n > 48 || end > frame.Length) continue;
-            string text;
-            try { text = StrictUtf8.GetString(frame, off, n); }
+            string name;
+            try { name = StrictUtf8.GetString(frame, off, n); }
             catch (DecoderFallbackException) { continue; }
-            if (!text.All(char.IsLetterOrDigit) || !text.Any(char.IsLetter)) continue;
+            if (!name.All(char.IsLetterOrDigit) || !name.Any(char.IsLetter)) continue;
             // Little-endian, or 0 when the frame ends first. It is validated only for self
             // records.
             int serverId = end + 2 <= frame.Length ? frame[end] | (frame[end + 1] << 8) : 0;
             // A self record is admitted only with a valid serverId after the name.
-            if (tagged && (serverId is < 1000 or >= 3000 || end + 2 > frame.Length)) continue;
+            if (isSelf && (serverId is < 1000 or >= 3000 || end + 2 > frame.Length)) continue;
             // Self copies include the two serverId bytes.
-            int end32 = tagged ? end + 2 : end;
-            var copy = new byte[end32 - i + 1];
+            int recordEnd = isSelf ? end + 2 : end;
+            var copy = new byte[recordEnd - i + 1];
             // Same prefix convention as the loot records: copy length plus 3.
             copy[0] = (byte)(copy.Length + 3);
-            Array.Copy(frame, i, copy, 1, end32 - i);
-            yield return new(idValue, text, serverId, tagged, copy);
-            // The loop's increment lands on end32, so the name bytes are not rescanned.
-            i = end32 - 1;
+            Array.Copy(frame, i, copy, 1, recordEnd - i);
+            yield return new(idValue, name, serverId, isSelf, copy);
+            // The loop's increment lands on recordEnd, so the name bytes are not rescanned.
+            i = recordEnd - 1;
         }
         // The loot scan covers the whole region again, so its records follow all the native ones.
         foreach (var identity in LootOwnerIdentityRecords.ReadRegion(frame, startOffset)) yield return identity;
