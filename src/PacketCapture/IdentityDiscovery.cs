@@ -28,8 +28,7 @@ public sealed class IdentityDiscovery
                 Emit(identity.Frame, emit);
             }
             var buffer = packet.Data;
-            var (declared, declaredBytes) = buffer.ReadVarInt(0);
-            var offset = declaredBytes;
+            var (declared, offset) = buffer.ReadVarInt(0);
             // This uses the same length rule as the HP packets; 51 and 54 are the opcode bytes.
             if (!masked && offset > 0 && buffer.Length >= offset + 2 && declared + offset - 4 == buffer.Length &&
                 buffer[offset] == 51 && buffer[offset + 1] == 54 && PlayerInfoProcessor.IsValidStandalone(buffer))

@@ -15,18 +15,17 @@ public static class StartupScopeRecords
         var (length, splitIndex) = frame.ReadVarInt(0);
         // Same frame-length check as the identity records, plus three bytes to read the tag.
         if (splitIndex <= 0 || length + splitIndex - 4 != frame.Length || frame.Length < splitIndex + 3) return;
-        int packetData = splitIndex;
         // The reset is checked first and ends processing.
-        if (frame[packetData] == 0x23 && frame[packetData + 1] == 0x36 && frame[packetData + 2] == 0)
+        if (frame[splitIndex] == 0x23 && frame[splitIndex + 1] == 0x36 && frame[splitIndex + 2] == 0)
         {
             entities.ResetStartupScope();
             return;
         }
-        if (frame[packetData] != 0x06 || frame[packetData + 1] != 0x38) return;
-        var (pointer, pointerLength) = frame.ReadVarInt(packetData + 2);
+        if (frame[splitIndex] != 0x06 || frame[splitIndex + 1] != 0x38) return;
+        var (pointer, pointerLength) = frame.ReadVarInt(splitIndex + 2);
         // Six bytes past the pointer are required even though they are not read. Shorter records
         // are ignored.
-        if (pointerLength <= 0 || packetData + 2 + pointerLength + 6 > frame.Length) return;
+        if (pointerLength <= 0 || splitIndex + 2 + pointerLength + 6 > frame.Length) return;
         entities.ObserveStartupScope(pointer);
     }
 }
