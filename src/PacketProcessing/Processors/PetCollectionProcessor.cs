@@ -74,12 +74,12 @@ namespace AionDpsMeter.Services.PacketProcessing.Processors
                 for (var i = 0; i < petCount; i++)
                 {
                     var petId = r.ReadU32();
-                    var levelIndex = r.ReadU32();
+                    var repeatedPetId = r.ReadU32();
                     var limitLevel = r.ReadU32();
 
                     // Layout: {u32 petId, u32 petId again, u32 level}. The repeated id must match
                     // and the level must be 1..3; anything else means the layout has shifted.
-                    if (petId != levelIndex || limitLevel < 1 || limitLevel > 3 || !IsPetId(petId))
+                    if (petId != repeatedPetId || limitLevel < 1 || limitLevel > 3 || !IsPetId(petId))
                     {
                         return false;
                     }
