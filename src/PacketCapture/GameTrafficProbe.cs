@@ -44,7 +44,7 @@ public sealed class GameTrafficProbe
             var first = offset < 0 ? tail[tailLength + offset] : payload[offset];
             var second = offset + 1 < 0 ? tail[tailLength + offset + 1] : payload[offset + 1];
             var third = payload[offset + 2];
-            if (first is (byte)0x06 or (byte)0x0E && second == 0x00 && third == 0x36)
+            if (first is 0x06 or 0x0E && second == 0x00 && third == 0x36)
             {
                 matched = true;
                 break;
