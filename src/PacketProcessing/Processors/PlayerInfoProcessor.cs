@@ -57,10 +57,9 @@ namespace AionDpsMeter.Services.PacketProcessing.Processors
                 return false;
             }
 
-            var (entityIdUint, entityIdBytes) = BinaryExtensions.ReadVarInt(data, offset);
-            int entityId = (int)entityIdUint;
+            var (entityId, entityIdBytes) = BinaryExtensions.ReadVarInt(data, offset);
 
-            // Ids above int.MaxValue turn negative on the cast and are rejected here along with 0.
+            // Ids above int.MaxValue read as negative and are rejected here along with 0.
             if (entityId < 1)
             {
                 return false;

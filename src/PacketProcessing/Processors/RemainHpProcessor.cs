@@ -26,8 +26,7 @@ namespace AionDpsMeter.Services.PacketProcessing.Processors
             // three bytes.
             int offset = 3;
 
-            var (entityIdUint, entityIdUsed) = BinaryExtensions.ReadVarInt(data, offset);
-            int entityId = (int)entityIdUint;
+            var (entityId, entityIdUsed) = BinaryExtensions.ReadVarInt(data, offset);
             offset += entityIdUsed;
             // These three varints are read only for their length, to find where the u64 HP value
             // starts.
