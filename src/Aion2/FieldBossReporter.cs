@@ -54,7 +54,7 @@ public sealed class FieldBossReporter : IDisposable
     /// Keyed by map id: the report key and time last sent for that map, used to skip identical
     /// resends within five minutes.
     /// </summary>
-    private readonly Dictionary<int, (string Response, DateTime SentUtc)> lastSent = new();
+    private readonly Dictionary<int, (string Key, DateTime SentUtc)> lastSent = new();
     /// <summary>
     /// Keyed by map id, so a map has at most one held frame; later frames merge into it.
     /// </summary>
@@ -193,9 +193,9 @@ public sealed class FieldBossReporter : IDisposable
         if (frame.ServerId <= 0 && monitor.CurrentServerId > 0)
             frame = frame with { ServerId = monitor.CurrentServerId };
 
-        var unknownLineage = frame.ServerId <= 0;
+        var unknownServer = frame.ServerId <= 0;
 
-        if (unknownLineage)
+        if (unknownServer)
         {
             // Held for the answer, not sent as guessed.
             lock (gate)
@@ -220,7 +220,7 @@ public sealed class FieldBossReporter : IDisposable
             // An unchanged key older than five minutes is sent again, so the site sees the map is
             // still current.
             if (lastSent.TryGetValue(frame.MapId, out var previous)
-                && previous.Response == key && now - previous.SentUtc < ResendSame)
+                && previous.Key == key && now - previous.SentUtc < ResendSame)
             {
                 SetStatus("Lista recibida sin cambios; ya estaba enviada.", problem: false);
                 return;
