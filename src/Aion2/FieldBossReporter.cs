@@ -341,7 +341,7 @@ public sealed class FieldBossReporter : IDisposable
             // These rejections are not retried; only timeouts and unreachable hosts are.
             var reason = response.StatusCode switch
             {
-                (System.Net.HttpStatusCode)429 => "demasiadas enviadas hoy",
+                System.Net.HttpStatusCode.TooManyRequests => "demasiadas enviadas hoy",
                 System.Net.HttpStatusCode.Forbidden => "el bot no ha aceptado este mapa",
                 System.Net.HttpStatusCode.PreconditionFailed =>
                     "este servidor lo firma otro bot; pídele al del otro servidor que acepte las listas",
