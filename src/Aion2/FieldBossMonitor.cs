@@ -210,11 +210,11 @@ public sealed class FieldBossMonitor
                 y = BitConverter.ToSingle(frame.Slice(next + 4, 4));
                 next += 12;
             }
-            var stride = false;
+            var parsed = false;
             // The timestamp sits either right after the header or one byte later. A position is
             // kept only if what follows also parses: the next slot header, or zero padding after
             // the last slot.
-            for (var variant = 0; variant <= 1 && !stride; variant++)
+            for (var variant = 0; variant <= 1 && !parsed; variant++)
             {
                 var tick = next + variant;
                 if (tick + 8 > frame.Length) break;
@@ -227,9 +227,9 @@ public sealed class FieldBossMonitor
                     : !ReadHeader(frame, nextHeader, map, out _, out _, out _)) continue;
                 slots.Add(new Slot(number, alive, x, y, ms));
                 offset = nextHeader;
-                stride = true;
+                parsed = true;
             }
-            if (!stride) return false;
+            if (!parsed) return false;
         }
         return true;
     }
