@@ -144,8 +144,8 @@ public sealed class GameDataService : IDisposable
                 return false;
 
             byte[] bytes = await GetBoundedAsync(new Uri(baseUri, version + "/datos.json"), MaxDataBytes).ConfigureAwait(false);
-            string text = System.Text.Encoding.UTF8.GetString(bytes);
-            GameData? data = GameData.Parse(text);
+            string json = System.Text.Encoding.UTF8.GetString(bytes);
+            GameData? data = GameData.Parse(json);
             // The pack must declare the same version as the manifest, otherwise it would be stored
             // under a directory whose name it does not match.
             if (data is null || data.Version != version)
@@ -156,7 +156,7 @@ public sealed class GameDataService : IDisposable
 
             string directory = Path.Combine(Root, version);
             Directory.CreateDirectory(directory);
-            await File.WriteAllTextAsync(Path.Combine(directory, "datos.json"), text).ConfigureAwait(false);
+            await File.WriteAllTextAsync(Path.Combine(directory, "datos.json"), json).ConfigureAwait(false);
             Use(data);
             // Cleanup runs only after the new pack is written and in use, so a failed write never
             // leaves the cache without a usable pack.
