@@ -106,21 +106,21 @@ public static class LegionPackets
                 }
             }
 
-            // ts + 24 is the end of the last field read: power at ts + 12 (4 bytes) and the
-            // sentinel at ts + 16 (8 bytes).
+            // ts + 24 is the end of the last field read: item level at ts + 12 (4 bytes) and the
+            // combat power at ts + 16 (8 bytes).
             if (ts < 0 || ts + 24 > body.Length)
             {
                 return false;
             }
 
-            var power = (int)BinaryPrimitives.ReadUInt32LittleEndian(body[(ts + 12)..]);
-            var sentinel = BinaryPrimitives.ReadInt64LittleEndian(body[(ts + 16)..]);
+            var itemLevel = (int)BinaryPrimitives.ReadUInt32LittleEndian(body[(ts + 12)..]);
+            var combatPower = BinaryPrimitives.ReadInt64LittleEndian(body[(ts + 16)..]);
             var onMs = BinaryPrimitives.ReadInt64LittleEndian(body[ts..]);
             members.Add(new LegionMember(memberName,
                 level,
                 (LegionRank)rank,
-                power,
-                sentinel,
+                itemLevel,
+                combatPower,
                 DateTimeOffset.FromUnixTimeMilliseconds(onMs).UtcDateTime));
             // The next member starts one byte past that block. The clamp keeps the next slice in
             // range, and a member still left then fails the 20-byte check.
