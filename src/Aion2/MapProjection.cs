@@ -34,10 +34,10 @@ public readonly record struct MapProjection(double Ar, double Ai, double Tx, dou
         var dpX = p2.X - p1.X;
         var dpY = p2.Y - p1.Y;
 
-        var widthSquared = dwX * dwX + dwY * dwY;
+        var worldDistanceSquared = dwX * dwX + dwY * dwY;
         // Anchors closer than 200 world units or 4 pixels are rejected. This also keeps
-        // widthSquared well above zero for the divisions below.
-        if (widthSquared < MinWorldDistance * MinWorldDistance ||
+        // worldDistanceSquared well above zero for the divisions below.
+        if (worldDistanceSquared < MinWorldDistance * MinWorldDistance ||
             dpX * dpX + dpY * dpY < MinPictureDistance * MinPictureDistance)
         {
             return null;
@@ -45,8 +45,8 @@ public readonly record struct MapProjection(double Ar, double Ai, double Tx, dou
 
         // Complex division dp / dw. For example, w1 (0,0) to p1 (10,10) and w2 (400,0) to p2
         // (210,10) give ar 0.5, ai 0, tx 10, ty 10.
-        var ar = (dpX * dwX + dpY * dwY) / widthSquared;
-        var ai = (dpY * dwX - dpX * dwY) / widthSquared;
+        var ar = (dpX * dwX + dpY * dwY) / worldDistanceSquared;
+        var ai = (dpY * dwX - dpX * dwY) / worldDistanceSquared;
         var rwX = w1.X;
         var rwY = sign * w1.Y;
         return new MapProjection(
