@@ -32,7 +32,7 @@ public sealed class MeterLinkClient
     };
 
     private readonly IAppSettingsService settings;
-    private readonly HttpClient Http;
+    private readonly HttpClient http;
     private readonly TimeSpan pollInterval;
 
     public MeterLinkClient(IAppSettingsService settings)
@@ -46,7 +46,7 @@ public sealed class MeterLinkClient
         this.settings = settings;
         this.pollInterval = pollInterval;
         // The client is owned by this instance and is never disposed here.
-        Http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(10) };
+        http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(10) };
     }
 
     /// <summary>
@@ -136,7 +136,7 @@ public sealed class MeterLinkClient
             }, options: OmitNulls);
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
-            using var response = await Http.SendAsync(request, cancellation).ConfigureAwait(false);
+            using var response = await http.SendAsync(request, cancellation).ConfigureAwait(false);
             var raw = await response.Content.ReadAsStringAsync(cancellation).ConfigureAwait(false);
             string? result = null;
             string? error = null;
@@ -196,7 +196,7 @@ public sealed class MeterLinkClient
     public async Task<MeterLinkCode> StartAsync(CancellationToken cancellation = default)
     {
         var baseUri = BaseUri ?? throw new InvalidOperationException("La URL del bot no es válida.");
-        using var response = await Http.PostAsJsonAsync(new Uri(baseUri, "api/v1/link/start"), new { }, cancellation).ConfigureAwait(false);
+        using var response = await http.PostAsJsonAsync(new Uri(baseUri, "api/v1/link/start"), new { }, cancellation).ConfigureAwait(false);
         // Unlike polling, a failed start throws, so the caller has to handle HttpRequestException.
         response.EnsureSuccessStatusCode();
         return await response.Content.ReadFromJsonAsync<MeterLinkCode>(cancellation).ConfigureAwait(false)
@@ -222,7 +222,7 @@ public sealed class MeterLinkClient
             {
                 // A timeout of the 10-second client surfaces as TaskCanceledException, which is
                 // not caught here and ends the wait.
-                using var response = await Http
+                using var response = await http
                     .PostAsJsonAsync(new Uri(baseUri, "api/v1/link/poll"), new { pollId = code.PollId }, cancellation)
                     .ConfigureAwait(false);
                 // A 404 ends polling at once, while any other non-success status keeps polling
