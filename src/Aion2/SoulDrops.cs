@@ -128,7 +128,7 @@ public sealed class SoulDrops
         if (pet.Droppers.FirstOrDefault(d => d.NpcId == npcId) is { } own)
             return own.Name;
         if (catalog.DropperOf(npcId) is { } found)
-            return found.Item2.Name;
+            return found.Dropper.Name;
         // Name lookup falls back from the pet's own dropper list, to the catalog, to the game
         // data, and finally to a generic label with the id.
         return GameDataProvider.Instance.Mobs.IsKnownMob(npcId) ? GameDataProvider.Instance.GetMobName(npcId) : $"Monstruo {npcId}";
