@@ -147,7 +147,7 @@ public static class WorldPackets
 
         // The entity id repeats here and must match the first one, another guard against a shifted
         // parse.
-        if (!Var(b, ref p, out var c2) || c2 != entity || p >= b.Length)
+        if (!Var(b, ref p, out var repeated) || repeated != entity || p >= b.Length)
             return null;
         p++;
         // Sub-type 0x13 carries four extra bytes before the marker.
