@@ -63,7 +63,7 @@ public sealed partial class SpawnSharer : IDisposable
     {
         // The ??= keeps repeated Start calls to a single timer. The first upload comes one
         // interval after starting, not immediately.
-        timer ??= new Timer(state => state = FlushAsync(), null, Every, Every);
+        timer ??= new Timer(state => _ = FlushAsync(), null, Every, Every);
     }
 
     private void OnCounted(SpawnCell cell)
