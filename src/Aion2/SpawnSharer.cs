@@ -89,7 +89,7 @@ public sealed partial class SpawnSharer : IDisposable
         // The batch has already left the pending map, so when sharing is off or has no token these
         // counts are discarded rather than kept for later.
         if (endpoints is null) return;          // se descarta: el usuario no se ha suscrito
-        var ping = batch.Count + " puntos";
+        var points = batch.Count + " puntos";
 
         var cells = batch.Select(c => new CellBody(c.Key.MapId, c.Key.NpcId, c.Key.CellX, c.Key.CellY,
                                                    Math.Min(c.Value, 1000))).ToList();
@@ -100,7 +100,7 @@ public sealed partial class SpawnSharer : IDisposable
             request.Content = new StringContent(System.Text.Json.JsonSerializer.Serialize(new { cells = cells }),
                                                 System.Text.Encoding.UTF8, "application/json");
             using var response = await http.SendAsync(request).ConfigureAwait(false);
-            SetStatus(response.IsSuccessStatusCode ? $"Marcas compartidas: {ping}." : string.Format(Texts.Current.ReportFailed, (int)response.StatusCode));
+            SetStatus(response.IsSuccessStatusCode ? $"Marcas compartidas: {points}." : string.Format(Texts.Current.ReportFailed, (int)response.StatusCode));
             if (!response.IsSuccessStatusCode)
             {
                 // Only failed answers re-queue; counts are added to any that arrived for the same
