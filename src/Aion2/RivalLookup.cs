@@ -15,7 +15,7 @@ namespace AionDpsMeter.Services.Aion2;
 public sealed class RivalLookup : IDisposable
 {
     /// <summary>What a player without the link sees where the sheet would be.</summary>
-    public const string NotLinkedText = """Vincula el meter para ver la ficha del rival""";
+    public const string NotLinkedText = "Vincula el meter para ver la ficha del rival";
 
     /// <summary>Above this many names, expired entries are dropped.</summary>
     private const int MaxEntries = 500;
