@@ -7,11 +7,11 @@ namespace AionDpsMeter.Services.PacketProcessing.Processors
     /// Drives <see cref="WorldTracker"/> with the live world-snapshot feed: removals, action poses
     /// and movement (<see cref="WorldPackets.Movement"/>).
     /// </summary>
-    [PacketOpcode(13890)]
-    [PacketOpcode(14106)]
-    [PacketOpcode(14107)]
-    [PacketOpcode(14108)]
-    [PacketOpcode(14140)]
+    [PacketOpcode(WorldPackets.Despawn)]
+    [PacketOpcode(WorldPackets.MoveStop)]
+    [PacketOpcode(WorldPackets.MoveWalk)]
+    [PacketOpcode(WorldPackets.MoveRun)]
+    [PacketOpcode(WorldPackets.ActionPoseOpcode)]
     internal sealed class WorldMovementProcessor : IOpcodeProcessor
     {
         private readonly WorldTracker world;
@@ -25,7 +25,7 @@ namespace AionDpsMeter.Services.PacketProcessing.Processors
         {
             var body = WorldPackets.Body(packet.Data, out var opcode);
 
-            if (opcode == 13890)
+            if (opcode == WorldPackets.Despawn)
             {
                 var removed = WorldPackets.Removal(body);
                 // A decoder that returns null drops the packet without any update.
@@ -37,7 +37,7 @@ namespace AionDpsMeter.Services.PacketProcessing.Processors
                 return;
             }
 
-            if (opcode == 14140)
+            if (opcode == WorldPackets.ActionPoseOpcode)
             {
                 var stay = WorldPackets.ActionPose(body);
                 if (stay is { } pose)
@@ -52,7 +52,7 @@ namespace AionDpsMeter.Services.PacketProcessing.Processors
                 return;
             }
 
-            // The remaining opcodes (14106-14108) share one decoder, which is given the opcode.
+            // The remaining opcodes (MoveStop, MoveWalk, MoveRun) share one decoder, which is given the opcode.
             var moved = WorldPackets.Movement(opcode, body);
             if (moved is { } position)
             {
