@@ -7,18 +7,17 @@ using Microsoft.Extensions.Logging;
 namespace AionDpsMeter.Services.PacketProcessing.Processors
 {
     /// <summary>
-    /// These are the switch cases below written in decimal (24843 is 0x610B), so a new opcode needs
-    /// both.
+    /// These are the switch cases below, so a new opcode needs both.
     /// </summary>
-    [PacketOpcode(24843)]
-    [PacketOpcode(24844)]
-    [PacketOpcode(13862)]
-    [PacketOpcode(13845)]
-    [PacketOpcode(58171)]
-    [PacketOpcode(58148)]
-    [PacketOpcode(22147)]
-    [PacketOpcode(36124)]
-    [PacketOpcode(22158)]
+    [PacketOpcode(0x610B)]
+    [PacketOpcode(0x610C)]
+    [PacketOpcode(0x3626)]
+    [PacketOpcode(0x3615)]
+    [PacketOpcode(0xE33B)]
+    [PacketOpcode(0xE324)]
+    [PacketOpcode(0x5683)]
+    [PacketOpcode(0x8D1C)]
+    [PacketOpcode(0x568E)]
     internal sealed class Aion2AccountPacketProcessor : IOpcodeProcessor
     {
         private readonly ILogger<Aion2AccountPacketProcessor> logger;

@@ -7,7 +7,7 @@ using AionDpsMeter.Services.Services.Timed;
 
 namespace AionDpsMeter.Services.PacketProcessing.Processors;
 
-[PacketOpcode(14407)]
+[PacketOpcode(0x3847)]
 class SkillCdProcessor : IOpcodeProcessor
 {
     private CombatSessionManager sessionManager;
