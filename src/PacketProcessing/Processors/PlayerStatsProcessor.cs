@@ -7,7 +7,6 @@ namespace AionDpsMeter.Services.PacketProcessing.Processors
     using AionDpsMeter.Services.PacketProcessing.Shared;
     using AionDpsMeter.Services.Services.Session;
     using Microsoft.Extensions.Logging;
-    using Microsoft.VisualBasic;
 
     [PacketOpcode(0x3649)]
     public class PlayerStatsProcessor : IOpcodeProcessor
@@ -28,8 +27,8 @@ namespace AionDpsMeter.Services.PacketProcessing.Processors
             try
             {
                 var stats = Parse(packet.Data);
-                // DateAndTime.Now is local time, not UTC.
-                this.sessionManager.ProcessPlayerStatsUpdate(stats, DateAndTime.Now);
+                // DateTime.Now is local time, not UTC.
+                this.sessionManager.ProcessPlayerStatsUpdate(stats, DateTime.Now);
             }
             catch (Exception ex)
             {
