@@ -79,7 +79,7 @@ namespace AionDpsMeter.Services.PacketProcessing.Processors
 
                     // Layout: {u32 petId, u32 petId again, u32 level}. The repeated id must match
                     // and the level must be 1..3; anything else means the layout has shifted.
-                    if (petId != repeatedPetId || limitLevel < 1 || limitLevel > 3 || !IsPetId(petId))
+                    if (petId != repeatedPetId || limitLevel < 1 || limitLevel > PetState.MaxLevel || !IsPetId(petId))
                     {
                         return false;
                     }
