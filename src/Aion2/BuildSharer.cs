@@ -400,7 +400,7 @@ public sealed class BuildSharer : IDisposable
             ["fight"] = hasFight ? Fight(fight, casts) : null
         };
         // The loop is sent even when the fight is not, though then the cast list is empty.
-        var loop = FightAnalyzer.Loop(casts, 15d, 12);
+        var loop = FightAnalyzer.Loop(casts);
         if (loop is { Count: > 0 })
             payload["loop"] = loop;
         return JsonSerializer.Serialize(payload);
